@@ -1,0 +1,17 @@
+namespace ExamSystem.Contracts;
+
+public enum SealAuthor
+{
+    Client,
+    Server
+}
+
+/// <summary>
+/// None is kept separate from Invalid, so absence and failure can be told apart.
+/// </summary>
+public enum SealSignature
+{
+    None,
+    Valid,
+    Invalid
+}
