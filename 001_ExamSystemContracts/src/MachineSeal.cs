@@ -2,7 +2,7 @@ namespace ExamSystem.Contracts;
 
 public enum SealAuthor
 {
-    Client,
+    Candidate,
     Server
 }
 
@@ -12,6 +12,6 @@ public enum SealAuthor
 public enum SealSignature
 {
     None,
-    Valid,
+    Verified,
     Invalid
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using Avalonia.Controls;
 using ExamSystem.Client.Services;
 using ExamSystem.Contracts;
 
@@ -10,6 +11,14 @@ namespace ExamSystem.Client.Screens;
 /// shell; a pack only ever sees this.
 /// </summary>
 public sealed record ScreenServices(ApiClient Api, ScoreBook Book, IMediaPlayback Media);
+
+/// <summary>
+/// What a pack's entry type implements: the exam screens, built on what the shell hands over.
+/// </summary>
+public interface IScreenPack
+{
+    Control Create(ScreenServices services);
+}
 
 /// <summary>
 /// Obtains the exam screens — the part carrying the exam's content and flow.

@@ -54,5 +54,7 @@ public class ClientSettings
 
     public void Save()
     {
+        Directory.CreateDirectory(AppFolder);
+        File.WriteAllText(SettingsPath, JsonSerializer.Serialize(this));
     }
 }

@@ -202,7 +202,7 @@ public sealed class ScoreBook
                 final,
                 DateTimeOffset.UtcNow,
                 Synced: false,
-                Mode: mode,
+                ExamType: mode,
                 PaperCode: string.IsNullOrWhiteSpace(paperCode) ? existing?.PaperCode : paperCode,
                 Evaluation: string.IsNullOrWhiteSpace(evaluation) ? null : evaluation.Trim(),
                 FinalizedAt: finalizedAt);
@@ -406,7 +406,7 @@ public sealed class ScoreBook
         f.IsFinal,
         f.UpdatedAt,
         synced,
-        Mode: (f.ExamType ?? f.Mode) == PanelCode ? Panel : Individual,
+        ExamType: (f.ExamType ?? f.Mode) == PanelCode ? Panel : Individual,
         PaperCode: f.PaperCode,
         Evaluation: f.Evaluation,
         FinalizedAt: f.FinalizedAt);
@@ -421,7 +421,7 @@ public sealed class ScoreBook
         f.Final,
         f.SavedAt,
         f.Synced,
-        Mode: f.ExamType);
+        ExamType: f.ExamType);
 
     private static void Erase(string path)
     {

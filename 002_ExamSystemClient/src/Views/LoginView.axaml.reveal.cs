@@ -137,7 +137,7 @@ public partial class LoginView
 
     private void HideError() => _errorBox.IsVisible = false;
 
-    private void Text(string name, string key)
+    private void Tx(string name, string key)
     {
         var block = this.FindControl<TextBlock>(name);
         // A name that matches no control is skipped.
@@ -145,6 +145,6 @@ public partial class LoginView
             block.Text = LoginTexts.T(key);
     }
 
-    internal static void SetSelected(Avalonia.Controls.Button button, bool selected) =>
+    internal static void SetTabSelected(Avalonia.Controls.Button button, bool selected) =>
         button.Classes.Set("selected", selected);
 }

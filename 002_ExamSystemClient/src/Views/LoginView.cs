@@ -11,6 +11,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
+using Avalonia.Styling;
 using ExamSystem.Client.Services;
 using ExamSystem.Contracts;
 
@@ -49,7 +50,20 @@ public partial class LoginView : UserControl
     private readonly Control _signInBusy;
     private Func<string>? _errorRender;
     private Func<string>? _statusRender;
-    private static readonly Animation Shake;
+    // A short side-to-side nudge of the error box, settling back where it was.
+    private static readonly Animation Shake = new()
+    {
+        Duration = TimeSpan.FromMilliseconds(360),
+        Children =
+        {
+            new KeyFrame { Cue = new Cue(0.0), Setters = { new Setter(TranslateTransform.XProperty, 0d) } },
+            new KeyFrame { Cue = new Cue(0.2), Setters = { new Setter(TranslateTransform.XProperty, -8d) } },
+            new KeyFrame { Cue = new Cue(0.4), Setters = { new Setter(TranslateTransform.XProperty, 8d) } },
+            new KeyFrame { Cue = new Cue(0.6), Setters = { new Setter(TranslateTransform.XProperty, -5d) } },
+            new KeyFrame { Cue = new Cue(0.8), Setters = { new Setter(TranslateTransform.XProperty, 5d) } },
+            new KeyFrame { Cue = new Cue(1.0), Setters = { new Setter(TranslateTransform.XProperty, 0d) } },
+        },
+    };
 
     private readonly TranslateTransform _roleShift = new();
 

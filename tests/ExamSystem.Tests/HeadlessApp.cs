@@ -1,0 +1,16 @@
+using Avalonia;
+using Avalonia.Headless;
+using ExamSystem.Tests;
+
+[assembly: AvaloniaTestApplication(typeof(HeadlessApp))]
+// The sign-in texts' language and the app's folders are process-wide.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ExamSystem.Tests;
+
+/// <summary>The app's own App and styles, on Avalonia's headless platform.</summary>
+public static class HeadlessApp
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<ExamSystem.Client.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+}

@@ -1,0 +1,129 @@
+using System.Net;
+using System.Net.Sockets;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using ExamSystem.Client.Services;
+using ExamSystem.Client.Views;
+using ExamSystem.Contracts;
+
+namespace ExamSystem.Tests;
+
+public class LoginViewTests
+{
+    public LoginViewTests() => LoginTexts.Current = "en";
+
+    internal static LoginView Show(ClientSettings settings)
+    {
+        var view = new LoginView(new ApiClient(settings), settings);
+        new Window { Content = view, Width = 1000, Height = 760 }.Show();
+        return view;
+    }
+
+    internal static T Find<T>(LoginView view, string name) where T : Control => view.FindControl<T>(name)!;
+
+    internal static void Click(LoginView view, string name) =>
+        Find<Button>(view, name).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    internal static void Type(LoginView view, string name, string text) => Find<TextBox>(view, name).Text = text;
+
+    /// <summary>Runs the UI queue until the error box shows, for a sign-in that awaits the network.</summary>
+    internal static async Task<string> ErrorAsync(LoginView view)
+    {
+        for (var i = 0; i < 200 && !(Find<Border>(view, "ErrorBox").IsVisible && Find<Button>(view, "LoginButton").IsEnabled); i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(50);
+        }
+        return Find<Border>(view, "ErrorBox").IsVisible ? Find<TextBlock>(view, "ErrorText").Text! : "";
+    }
+
+    internal static string ClosedPortUrl()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return $"http://127.0.0.1:{port}";
+    }
+
+    [AvaloniaFact]
+    public void Sign_in_asks_for_account_and_password_then_for_the_exam_code()
+    {
+        var view = Show(new ClientSettings());
+
+        Click(view, "LoginButton");
+        Assert.Equal("Please enter both your account and password.", Find<TextBlock>(view, "ErrorText").Text);
+        Assert.True(Find<Border>(view, "ErrorBox").IsVisible);
+
+        Type(view, "EmailBox", "s1");
+        Type(view, "PasswordBox", "   ");
+        Click(view, "LoginButton");
+        Assert.Equal("Please enter both your account and password.", Find<TextBlock>(view, "ErrorText").Text);
+
+        Type(view, "PasswordBox", "pw");
+        Click(view, "LoginButton");
+        Assert.StartsWith("Enter the exam code.", Find<TextBlock>(view, "ErrorText").Text);
+    }
+
+    [AvaloniaFact]
+    public async Task Sign_in_without_a_server_says_unreachable_and_frees_the_form()
+    {
+        var view = Show(new ClientSettings { ServerUrl = ClosedPortUrl() });
+        Type(view, "ExamCodeBox", "EX1");
+        Type(view, "EmailBox", "s1");
+        Type(view, "PasswordBox", "pw");
+
+        Click(view, "LoginButton");
+
+        Assert.StartsWith("Could not reach the exam server.", await ErrorAsync(view));
+        Assert.True(Find<TextBox>(view, "EmailBox").IsEnabled);
+        Assert.True(Find<Control>(view, "SignInIdle").IsVisible);
+        Assert.False(Find<Control>(view, "SignInBusy").IsVisible);
+    }
+
+    [AvaloniaFact]
+    public void Language_tabs_and_eye_switch_what_they_say()
+    {
+        var view = Show(new ClientSettings());
+        Click(view, "LoginButton");
+
+        var menu = (MenuFlyout)Find<Button>(view, "LanguageButton").Flyout!;
+        ((MenuItem)menu.Items[1]!).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Assert.Equal("Kỳ thi Nói", Find<TextBlock>(view, "TitleText").Text);
+        Assert.Equal("Đăng nhập", Find<TextBlock>(view, "SignInText").Text);
+        Assert.Equal("Tiếng Việt", Find<TextBlock>(view, "LanguageText").Text);
+        Assert.Equal("Vui lòng nhập cả tài khoản và mật khẩu.", Find<TextBlock>(view, "ErrorText").Text);
+
+        Click(view, "TeacherTab");
+        Assert.Contains("selected", Find<Button>(view, "TeacherTab").Classes);
+        Assert.DoesNotContain("selected", Find<Button>(view, "StudentTab").Classes);
+        Assert.False(Find<Border>(view, "ErrorBox").IsVisible);
+
+        Find<ToggleButton>(view, "RevealButton").IsChecked = true;
+        Assert.True(Find<TextBox>(view, "PasswordBox").RevealPassword);
+        Assert.True(Find<Control>(view, "EyeShut").IsVisible);
+        Assert.False(Find<Control>(view, "EyeOpen").IsVisible);
+    }
+
+    [AvaloniaFact]
+    public void Server_file_fills_the_picker_or_shows_its_error_and_the_address_box()
+    {
+        var listed = new ClientSettings();
+        listed.ApplyServerInfo(new ServerInfoLoad(new ServerInfoFile(
+            [new ServerEndpointInfo("Hall A", "127.0.0.1", 1, null), new ServerEndpointInfo("Hall B", "127.0.0.1", 2, null)],
+            "local", DateTimeOffset.Now, "tests"), "info.dat", null));
+        var view = Show(listed);
+        Assert.Equal(["Hall A", "Hall B"], (IEnumerable<string>)Find<ComboBox>(view, "ServerPicker").ItemsSource!);
+        Assert.False(Find<StackPanel>(view, "ServerPanel").IsVisible);
+
+        var broken = new ClientSettings();
+        broken.ApplyServerInfo(new ServerInfoLoad(null, "info.dat", "The configuration file has been tampered with."));
+        view = Show(broken);
+        Assert.Equal("The configuration file has been tampered with. (file: info.dat)", Find<TextBlock>(view, "ErrorText").Text);
+        Assert.True(Find<StackPanel>(view, "ServerPanel").IsVisible);
+        Assert.False(Find<StackPanel>(view, "ServerPickerPanel").IsVisible);
+    }
+}
