@@ -126,4 +126,51 @@ public class LoginViewTests
         Assert.True(Find<StackPanel>(view, "ServerPanel").IsVisible);
         Assert.False(Find<StackPanel>(view, "ServerPickerPanel").IsVisible);
     }
+
+    [AvaloniaFact]
+    public async Task Signing_in_against_the_stand_in_says_why_not_or_raises_LoggedIn()
+    {
+        await using var server = await StandIn.StartAsync();
+        var view = Show(server.Settings);
+        UserDto? signedIn = null;
+        view.LoggedIn += user => signedIn = user;
+        Type(view, "ExamCodeBox", "EX1");
+        Type(view, "EmailBox", "s1");
+        Type(view, "PasswordBox", "wrong");
+
+        Click(view, "LoginButton");
+        Assert.Equal("Account or password is incorrect.", await ErrorAsync(view));
+
+        Type(view, "PasswordBox", "pass1");
+        Click(view, "LoginButton");
+        for (var i = 0; i < 100 && signedIn is null; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(50);
+        }
+        Assert.Equal("s1", signedIn?.Account);
+    }
+
+    [AvaloniaFact]
+    public async Task The_picker_moves_off_a_dead_server_to_one_that_answers()
+    {
+        await using var server = await StandIn.StartAsync();
+        var live = new Uri(server.Url);
+        var dead = new Uri(ClosedPortUrl());
+        var settings = new ClientSettings();
+        settings.ApplyServerInfo(new ServerInfoLoad(new ServerInfoFile(
+            [new ServerEndpointInfo("Old hall", dead.Host, dead.Port, null), new ServerEndpointInfo("Stand-in", live.Host, live.Port, null)],
+            "local", DateTimeOffset.Now, "tests"), "info.dat", null));
+        var view = Show(settings);
+        var status = Find<TextBlock>(view, "ServerStatus");
+
+        for (var i = 0; i < 100 && !status.IsVisible; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(50);
+        }
+
+        Assert.Equal("“Old hall” is not running — switched to “Stand-in”.", status.Text);
+        Assert.Equal(1, Find<ComboBox>(view, "ServerPicker").SelectedIndex);
+    }
 }
