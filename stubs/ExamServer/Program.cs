@@ -14,7 +14,7 @@ namespace ExamServer
         /// <summary>
         /// Settings (command line or environment): --urls (default http://127.0.0.1:5080), Seed,
         /// InfoFolder (default: the working folder), InfoPassphrase, Lockdown (default true),
-        /// AccessTokenSeconds (default 900).
+        /// AccessTokenSeconds (default 900), ScreenPack (the path of the pack to serve).
         /// </summary>
         public static WebApplication Build(string[] args)
         {
@@ -115,10 +115,15 @@ namespace ExamServer
                 return Results.NoContent();
             });
 
+            // The screen pack, read afresh from the ScreenPack setting's path and signed with this run's key.
             api.MapGet("/client/screens", (HttpContext c) =>
             {
                 Caller(c);
-                return Results.NotFound(new { error = "This server does not serve the exam screen.", code = "no_screens" });
+                if (config["ScreenPack"] is not { } path)
+                    throw new Refusal(404, "This server does not serve the exam screen.", "no_screens");
+                var pack = File.ReadAllBytes(path);
+                c.Response.Headers["X-Screen-Pack-Signature"] = ScreenPackSigner.Sign(signingKey, pack);
+                return Results.File(pack, "application/octet-stream", ScreenPackManifest.DefaultFileName);
             });
 
             return app;

@@ -78,4 +78,18 @@ public class ScoreBookTests
         Assert.False(File.Exists(book.FilePathFor("E1", "R1", ScoreBook.Individual, null!, "s9")));
         Assert.Equal(0, book.PendingCount);
     }
+
+    [Fact]
+    public void Sealed_marks_from_an_earlier_run_load_once_the_book_has_its_key()
+    {
+        var key = ScoreSeal.CreateKey();
+        new ScoreBook(_folder, "t1") { SealKey = key }.Save("E1", "R1", ScoreBook.Individual, null, "s1", Marks, final: false);
+
+        var nextRun = new ScoreBook(_folder, "t1");
+        Assert.Equal(0, nextRun.PendingCount);
+        nextRun.SealKey = key;
+
+        Assert.Equal(Marks, nextRun.Get("E1", "R1", "s1", ScoreBook.Individual)!.Marks);
+        Assert.Equal(1, nextRun.PendingCount);
+    }
 }

@@ -1,5 +1,6 @@
 using ExamServer;
 using ExamSystem.Client.Services;
+using ExamSystem.Contracts;
 using Microsoft.AspNetCore.Builder;
 
 namespace ExamSystem.Tests;
@@ -17,6 +18,20 @@ public sealed class StandIn : IAsyncDisposable
     public string Url => _app.Urls.First();
 
     public ClientSettings Settings => new() { ServerUrl = Url };
+
+    public string InfoPath => Path.Combine(Folder, ServerInfoFile.DefaultFileName);
+
+    public ServerInfoFile Info => ServerInfoCrypto.Read(InfoPath);
+
+    /// <summary>The app's own copy of the pack, built beside the tests.</summary>
+    public static string PackPath => Path.Combine(AppContext.BaseDirectory, ScreenPackManifest.DefaultFileName);
+
+    public async Task<ApiClient> SignInAsync(string account = "s1", string password = "pass1", string role = "Student")
+    {
+        var api = new ApiClient(Settings);
+        await api.LoginAsync(account, password, "EX1", role);
+        return api;
+    }
 
     public static async Task<StandIn> StartAsync(params string[] settings)
     {

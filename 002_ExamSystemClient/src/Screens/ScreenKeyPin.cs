@@ -30,6 +30,17 @@ public static class ScreenKeyPin
     /// Only call this once the key has been proven by a signature that verified.
     public static void Remember(string baseUrl, byte[] publicKey)
     {
+        var pins = Read();
+        pins[baseUrl] = Convert.ToBase64String(publicKey);
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(PinPath)!);
+            File.WriteAllText(PinPath, JsonSerializer.Serialize(pins));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // An unpinned server is asked again next time; that must not stop this exam.
+        }
     }
 
     private static string PinPath =>

@@ -104,5 +104,5 @@ public static class LocalStore
     /// <summary>
     /// Files with this name survive Migrate.
     /// </summary>
-    private static readonly string[] StillInUse = ["TELNOTO_Server_Info.dat"];
+    private static readonly string[] StillInUse = ["TELNOTO_Server_Info.dat", "screens-key.json"];
 }

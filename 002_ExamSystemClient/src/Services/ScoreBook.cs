@@ -87,7 +87,12 @@ public sealed class ScoreBook
     /// The key mark files are sealed with. While set (32 bytes) every mark file is
     /// written sealed under it; otherwise plain files are read and written.
     /// </summary>
-    public byte[]? SealKey { get; set; }
+    public byte[]? SealKey
+    {
+        get;
+        // Sealed files from an earlier run open only under the key, so they are read again once it is set.
+        set { field = value; lock (_lock) Load(); }
+    }
 
     /// <summary>
     /// Only a key of exactly 32 bytes turns sealing on. A null key or any other length means plain
