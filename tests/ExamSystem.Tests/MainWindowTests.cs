@@ -53,6 +53,7 @@ public class MainWindowTests
 
         SignIn(window, "s1", "pass1");
         await UntilAsync(() => All<TextBlock>(window).Any(t => t.Text == "English Speaking (demo)\nPaper P1 · 10 minutes"));
+        Assert.True(window.Topmost);
 
         var elsewhere = await server.SignInAsync();
         await elsewhere.LogoutAsync();
@@ -60,6 +61,36 @@ public class MainWindowTests
         All<Button>(window).Single(b => Equals(b.Content, "Finish")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
         await UntilAsync(() => window.Content is LoginView);
+        Assert.False(window.Topmost);
+    }
+
+    [AvaloniaFact]
+    public async Task A_teachers_window_and_one_signed_in_with_lockdown_off_stay_beneath_others()
+    {
+        await using var server = await StandIn.StartAsync("--ScreenPack", StandIn.PackPath);
+        var teacher = Open(server);
+        SignIn(teacher, "t1", "teach1", teacher: true);
+        await UntilAsync(() => All<TextBlock>(teacher).Any(t => t.Text == "Your rooms"));
+        Assert.False(teacher.Topmost);
+
+        await using var relaxed = await StandIn.StartAsync("--ScreenPack", StandIn.PackPath, "--Lockdown", "false");
+        var student = Open(relaxed);
+        SignIn(student, "s1", "pass1");
+        await UntilAsync(() => All<Button>(student).Any(b => Equals(b.Content, "Finish")));
+        Assert.False(student.Topmost);
+    }
+
+    [AvaloniaFact]
+    public void The_packs_policy_can_keep_a_teacher_on_top_until_release()
+    {
+        var window = new Window();
+        window.Show();
+
+        Lockdown.Engage(window, new LockdownPolicyTests.PackWithPolicy(), "Teacher");
+        Assert.True(window.Topmost);
+
+        Lockdown.Release(window);
+        Assert.False(window.Topmost);
     }
 
     [AvaloniaFact]

@@ -31,8 +31,16 @@ public sealed class MainWindow : Window
         _login = new LoginView(_api, _settings);
         _login.LoggedIn += async user => await OpenScreensAsync(user);
         // SessionLost is raised on whichever thread the failed call ended on.
-        _api.SessionLost += () => Dispatcher.UIThread.Post(() => Content = _login);
-        Closed += (_, _) => _media.Dispose();
+        _api.SessionLost += () => Dispatcher.UIThread.Post(() =>
+        {
+            Lockdown.Release(this);
+            Content = _login;
+        });
+        Closed += (_, _) =>
+        {
+            Lockdown.Release(this);
+            _media.Dispose();
+        };
         Content = _login;
     }
 
@@ -49,5 +57,8 @@ public sealed class MainWindow : Window
         var book = ScoreBook.ForCurrentApp(user.Account);
         book.SealKey = _api.MarksKey;
         Content = pack.Create(new ScreenServices(_api, book, _media));
+        // On until the server said otherwise at sign-in.
+        if (_api.LockdownEnabled)
+            Lockdown.Engage(this, pack, user.Role);
     }
 }
