@@ -398,5 +398,5 @@ public sealed class ExamState
 
     private StudentScreenDto Screen(RoomStudentDto student) =>
         _screens.GetValueOrDefault(student.Account)
-        ?? new StudentScreenDto(student.Account, student.FullName, null, null, null, false, null, null, student.PaperCode);
+        ?? new StudentScreenDto(student.Account, student.FullName, null, null, null, false, null, null, student.PaperCode ?? "");
 }
