@@ -109,6 +109,21 @@ public class LoginViewTests
     }
 
     [AvaloniaFact]
+    public void A_short_window_drops_the_welcome_steps()
+    {
+        var view = Show(new ClientSettings());
+        var window = (Window)view.Parent!;
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(Find<StackPanel>(view, "Steps").IsVisible);
+
+        window.Height = 600;
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.False(Find<StackPanel>(view, "Steps").IsVisible);
+        Assert.Equal(8, Find<StackPanel>(view, "Form").Spacing);
+    }
+
+    [AvaloniaFact]
     public void Server_file_fills_the_picker_or_shows_its_error_and_the_address_box()
     {
         var listed = new ClientSettings();
