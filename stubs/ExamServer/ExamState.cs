@@ -85,9 +85,7 @@ public sealed class ExamState
                     ? "You are not assigned to any exam room for this exam code."
                     : "You are not in an open exam room for this exam code.");
 
-            var student = room.Students.FirstOrDefault(s => Same(s.Account, user.Account));
-            var assignment = new RoomAssignmentDto(room.Code, room.ExamCode, student?.PaperCode, student?.ExamType);
-            return Issue(new UserDto(user.Account, user.Role), assignment, lockdown);
+            return Issue(user, room, lockdown);
         }
     }
 
@@ -101,22 +99,23 @@ public sealed class ExamState
             var user = _seed.Users.First(u => Same(u.Account, account));
             var room = _rooms.Values.FirstOrDefault(r => r.Students.Any(s => Same(s.Account, account))
                                                         || r.Teachers.Any(t => Same(t.Account, account)));
-            var student = room?.Students.FirstOrDefault(s => Same(s.Account, account));
-            return Issue(new UserDto(user.Account, user.Role),
-                room is null ? null : new RoomAssignmentDto(room.Code, room.ExamCode, student?.PaperCode, student?.ExamType),
-                lockdown);
+            return Issue(user, room, lockdown);
         }
     }
 
     public TimeSpan AccessLifetime { get; init; } = TimeSpan.FromMinutes(15);
 
-    private AuthResponse Issue(UserDto user, RoomAssignmentDto? room, bool lockdown)
+    /// <summary>A fresh token pair, with the room the account sits in and, for a student, their paper.</summary>
+    private AuthResponse Issue(SeedUser user, RoomDto? room, bool lockdown)
     {
         var access = Token();
         var refresh = Token();
         _access[access] = (user.Account, DateTimeOffset.UtcNow + AccessLifetime);
         _refresh[refresh] = user.Account;
-        return new AuthResponse(access, refresh, user, room, lockdown, Convert.ToBase64String(MarksKey));
+        var student = room?.Students.FirstOrDefault(s => Same(s.Account, user.Account));
+        var assignment = room is null ? null : new RoomAssignmentDto(room.Code, room.ExamCode, student?.PaperCode, student?.ExamType);
+        return new AuthResponse(access, refresh, new UserDto(user.Account, user.Role), assignment, lockdown,
+            Convert.ToBase64String(MarksKey));
     }
 
     public void Logout(string accessToken)
