@@ -29,15 +29,22 @@ public class LoginViewTests
 
     internal static void Type(LoginView view, string name, string text) => Find<TextBox>(view, name).Text = text;
 
-    /// <summary>Runs the UI queue until the error box shows, for a sign-in that awaits the network.</summary>
-    internal static async Task<string> ErrorAsync(LoginView view)
+    /// <summary>Runs the UI queue until done, for what awaits the network.</summary>
+    internal static async Task UntilAsync(Func<bool> done)
     {
-        for (var i = 0; i < 200 && !(Find<Border>(view, "ErrorBox").IsVisible && Find<Button>(view, "LoginButton").IsEnabled); i++)
+        for (var i = 0; i < 200 && !done(); i++)
         {
             Dispatcher.UIThread.RunJobs();
-            await Task.Delay(50);
+            await Task.Delay(25);
         }
-        return Find<Border>(view, "ErrorBox").IsVisible ? Find<TextBlock>(view, "ErrorText").Text! : "";
+        Assert.True(done());
+    }
+
+    /// <summary>The error a sign-in ends with, once the form is usable again.</summary>
+    internal static async Task<string> ErrorAsync(LoginView view)
+    {
+        await UntilAsync(() => Find<Border>(view, "ErrorBox").IsVisible && Find<Button>(view, "LoginButton").IsEnabled);
+        return Find<TextBlock>(view, "ErrorText").Text!;
     }
 
     internal static string ClosedPortUrl()
@@ -158,12 +165,8 @@ public class LoginViewTests
 
         Type(view, "PasswordBox", "pass1");
         Click(view, "LoginButton");
-        for (var i = 0; i < 100 && signedIn is null; i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(50);
-        }
-        Assert.Equal("s1", signedIn?.Account);
+        await UntilAsync(() => signedIn is not null);
+        Assert.Equal("s1", signedIn!.Account);
     }
 
     [AvaloniaFact]
@@ -179,11 +182,7 @@ public class LoginViewTests
         var view = Show(settings);
         var status = Find<TextBlock>(view, "ServerStatus");
 
-        for (var i = 0; i < 100 && !status.IsVisible; i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(50);
-        }
+        await UntilAsync(() => status.IsVisible);
 
         Assert.Equal("“Old hall” is not running — switched to “Stand-in”.", status.Text);
         Assert.Equal(1, Find<ComboBox>(view, "ServerPicker").SelectedIndex);

@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
-using Avalonia.Threading;
 using ExamSystem.Client.Services;
 using ExamSystem.Client.Views;
 using static ExamSystem.Tests.LoginViewTests;
@@ -31,16 +30,6 @@ public class MainWindowTests
         Type(login, "EmailBox", account);
         Type(login, "PasswordBox", password);
         Click(login, "LoginButton");
-    }
-
-    internal static async Task UntilAsync(Func<bool> done)
-    {
-        for (var i = 0; i < 200 && !done(); i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(25);
-        }
-        Assert.True(done());
     }
 
     internal static IEnumerable<T> All<T>(ILogical root) => root.GetLogicalDescendants().OfType<T>();
