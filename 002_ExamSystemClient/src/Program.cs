@@ -63,6 +63,11 @@ internal static class Program
         try
         {
             LockdownRegistry.Restore();
+            // Engage may have hidden the taskbar; a dead session can't show it again.
+            if (OperatingSystem.IsWindows())
+            {
+                Lockdown.Win32.ShowTaskbar(true);
+            }
             if (OperatingSystem.IsMacOS())
             {
                 MacDefaults.Restore();

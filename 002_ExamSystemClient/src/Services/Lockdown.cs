@@ -78,13 +78,12 @@ public static class Lockdown
         _tick.Stop();
         _tick = null;
         window.Topmost = false;
-        if (OperatingSystem.IsWindows()) Win32.ShowTaskbar(true);
         if (OperatingSystem.IsMacOS()) MacKiosk.Release(window);
         Program.RestoreSystemSettings();
     }
 
     [SupportedOSPlatform("windows")]
-    private static class Win32
+    internal static class Win32
     {
         public static void ShowTaskbar(bool show)
         {
