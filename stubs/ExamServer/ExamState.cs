@@ -206,12 +206,12 @@ public sealed class ExamState
         {
             var room = Find(code);
             var student = Student(room, account);
-            var paper = Paper(student.PaperCode);
-            var type = examType ?? student.ExamType ?? paper.Mode;
+            var type = examType ?? student.ExamType ?? Paper(student.PaperCode).Mode;
+            var paper = PaperFor(student, type);
             var group = room.Students
                 .Where(s => type == "panel" && s.Group is not null && s.Group == student.Group)
                 .Select(s => _scores.GetValueOrDefault(ScoreKey(room.Code, s.Account, type)).Score
-                             ?? new GradedStudentDto(s.FullName, s.Account, s.PaperCode ?? "", new Dictionary<string, decimal>(),
+                             ?? new GradedStudentDto(s.FullName, s.Account, PaperFor(s, type).Code, new Dictionary<string, decimal>(),
                                  false, 0, null, null, ""))
                 .ToList();
             return new TeacherPaperDto(room.Code, student.Account, student.FullName, room.ExamCode, _seed.ExamName,
@@ -243,7 +243,7 @@ public sealed class ExamState
                 throw new Refusal(409, "This score is final. Reopen it before changing it.", "score_final");
 
             var now = DateTimeOffset.UtcNow;
-            var score = new GradedStudentDto(student.FullName, student.Account, student.PaperCode ?? "", request.Marks,
+            var score = new GradedStudentDto(student.FullName, student.Account, PaperFor(student, type).Code, request.Marks,
                 request.Final, Marks.RoundTotal(request.Marks.Values.Sum()), now, request.Final ? now : null,
                 teacher.Account, before?.ReopenedAt, request.Evaluation);
             _scores[key] = (type, score);
@@ -269,9 +269,8 @@ public sealed class ExamState
     public List<StudentScreenDto> Screens(SeedUser teacher, string code)
     {
         RequireTeacher(teacher);
-        var seen = DateTimeOffset.UtcNow.AddSeconds(-30);
         lock (_lock)
-            return Find(code).Students.Select(Screen).Select(s => s with { IsOnline = s.LastSeenAt > seen }).ToList();
+            return Find(code).Students.Select(Screen).ToList();
     }
 
     public StudentScreenDto SetCloseRequest(SeedUser teacher, string code, string account, bool close)
@@ -321,7 +320,7 @@ public sealed class ExamState
             var (room, student) = Mine(user);
             if (!(room.ExamTypes ?? []).Contains(examType))
                 throw new Refusal(400, $"This room has no “{examType}” part.");
-            var paper = _seed.Papers.FirstOrDefault(p => p.Mode == examType)?.Code ?? student.PaperCode ?? "";
+            var paper = PaperFor(student, examType).Code;
             _rooms[room.Code] = room with
             {
                 Students = room.Students.Select(s => s == student ? s with { ExamType = examType, PaperCode = paper } : s).ToList(),
@@ -387,6 +386,12 @@ public sealed class ExamState
 
     private SeedPaper Paper(string? code) => _seed.Papers.FirstOrDefault(p => Same(p.Code, code)) ?? _seed.Papers[0];
 
+    /// <summary>The student's own paper of that exam type, else the exam's, else the one they sit now.</summary>
+    private SeedPaper PaperFor(RoomStudentDto student, string type) =>
+        _seed.Papers.Where(p => p.Mode == type)
+            .OrderBy(p => Same(p.Code, student.PaperCode) || Same(p.Code, student.OtherPaperCode) ? 0 : 1)
+            .FirstOrDefault() ?? Paper(student.PaperCode);
+
     private (RoomDto Room, RoomStudentDto Student) Mine(SeedUser user)
     {
         foreach (var room in _rooms.Values)
@@ -395,7 +400,11 @@ public sealed class ExamState
         throw new Refusal(403, "Your account is not assigned to any open exam room.");
     }
 
-    private StudentScreenDto Screen(RoomStudentDto student) =>
-        _screens.GetValueOrDefault(student.Account)
-        ?? new StudentScreenDto(student.Account, student.FullName, null, null, null, false, null, null, student.PaperCode ?? "");
+    /// <summary>A student's screen as it stands now: their paper now, online if seen in the last 30 seconds.</summary>
+    private StudentScreenDto Screen(RoomStudentDto student)
+    {
+        var screen = _screens.GetValueOrDefault(student.Account)
+                     ?? new StudentScreenDto(student.Account, student.FullName, null, null, null, false, null, null);
+        return screen with { PaperCode = student.PaperCode ?? "", IsOnline = screen.LastSeenAt > DateTimeOffset.UtcNow.AddSeconds(-30) };
+    }
 }

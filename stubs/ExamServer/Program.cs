@@ -14,7 +14,8 @@ namespace ExamServer
         /// <summary>
         /// Settings (command line or environment): --urls (default http://127.0.0.1:5080), Seed,
         /// InfoFolder (default: the working folder), InfoPassphrase, Lockdown (default true),
-        /// AccessTokenSeconds (default 900), ScreenPack (the path of the pack to serve).
+        /// AccessTokenSeconds (default 900), ScreenPack (the path of the pack to serve), SigningKey (the
+        /// screen-pack signing key's file, made at the first start; default beside the executable).
         /// </summary>
         public static WebApplication Build(string[] args)
         {
@@ -27,7 +28,11 @@ namespace ExamServer
             var seed = JsonSerializer.Deserialize<Seed>(File.ReadAllText(seedPath), JsonSerializerOptions.Web)!;
             var state = new ExamState(seed) { AccessLifetime = TimeSpan.FromSeconds(config.GetValue("AccessTokenSeconds", 900)) };
             var lockdown = config.GetValue("Lockdown", true);
-            var signingKey = ScreenPackSigner.CreatePrivateKey();
+            // Kept across restarts, as a real server's is: clients pin it on the first pack that loads.
+            var keyPath = config["SigningKey"] ?? Path.Combine(AppContext.BaseDirectory, "screen-pack-signing.key");
+            if (!File.Exists(keyPath))
+                File.WriteAllBytes(keyPath, ScreenPackSigner.CreatePrivateKey());
+            var signingKey = File.ReadAllBytes(keyPath);
 
             var app = builder.Build();
             app.Lifetime.ApplicationStarted.Register(() => WriteServerInfo(app, seed.ServerName, signingKey));
@@ -63,6 +68,12 @@ namespace ExamServer
 
             // Marking.
             var rooms = api.MapGroup("/rooms");
+            // Two live exams can share a room number: another exam's code finds no room here.
+            rooms.AddEndpointFilter((context, next) =>
+                context.HttpContext.Request.Query["examCode"].ToString() is { Length: > 0 } exam
+                && !string.Equals(exam.Trim(), seed.ExamCode, StringComparison.OrdinalIgnoreCase)
+                    ? throw new Refusal(404, $"There is no room for exam “{exam}”.")
+                    : next(context));
             rooms.MapGet("", (HttpContext c) => state.Rooms(Caller(c)));
             rooms.MapGet("/{code}", (HttpContext c, string code) => state.Room(Caller(c), code));
             rooms.MapGet("/{code}/scores", (HttpContext c, string code) => state.Scores(Caller(c), code));
@@ -115,7 +126,7 @@ namespace ExamServer
                 return Results.NoContent();
             });
 
-            // The screen pack, read afresh from the ScreenPack setting's path and signed with this run's key.
+            // The screen pack, read afresh from the ScreenPack setting's path and signed with the kept key.
             api.MapGet("/client/screens", (HttpContext c) =>
             {
                 Caller(c);
