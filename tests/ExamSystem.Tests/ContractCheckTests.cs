@@ -11,8 +11,8 @@ public class ContractCheckTests
 {
     private static readonly Assembly Shell = typeof(ScoreBook).Assembly;
 
-    /// <summary>A library whose only content is a reference to one member of the app.</summary>
-    private static byte[] PackUsing(string ns, string type, string member)
+    /// <summary>A library whose only content is references to members of one type of the app.</summary>
+    private static byte[] PackUsing(string ns, string type, params string[] members)
     {
         var md = new MetadataBuilder();
         md.AddModule(0, md.GetOrAddString("Pack.dll"), md.GetOrAddGuid(Guid.NewGuid()), default, default);
@@ -21,7 +21,8 @@ public class ContractCheckTests
         var typeRef = md.AddTypeReference(shell, md.GetOrAddString(ns), md.GetOrAddString(type));
         var signature = new BlobBuilder();
         new BlobEncoder(signature).MethodSignature().Parameters(0, r => r.Void(), _ => { });
-        md.AddMemberReference(typeRef, md.GetOrAddString(member), md.GetOrAddBlob(signature));
+        foreach (var member in members)
+            md.AddMemberReference(typeRef, md.GetOrAddString(member), md.GetOrAddBlob(signature));
         md.AddTypeDefinition(default, default, md.GetOrAddString("<Module>"), default,
             MetadataTokens.FieldDefinitionHandle(1), MetadataTokens.MethodDefinitionHandle(1));
 
@@ -35,6 +36,8 @@ public class ContractCheckTests
     {
         Assert.Null(ContractCheck.MissingMember(PackUsing("ExamSystem.Client.Services", "ScoreBook", "Save")));
         Assert.Equal("ScoreBook.SaveAll", ContractCheck.MissingMember(PackUsing("ExamSystem.Client.Services", "ScoreBook", "SaveAll")));
+        // Save has overloads; the check goes on past it to the member that is missing.
+        Assert.Equal("ScoreBook.SaveAll", ContractCheck.MissingMember(PackUsing("ExamSystem.Client.Services", "ScoreBook", "Save", "SaveAll")));
         Assert.Equal("Gone.Save", ContractCheck.MissingMember(PackUsing("ExamSystem.Client.Services", "Gone", "Save"), Shell));
         Assert.Null(ContractCheck.MissingMember(PackUsing("ExamSystem.Client.Services", "Gone", "Save"), Shell, new HashSet<string> { "Gone.Save" }));
     }

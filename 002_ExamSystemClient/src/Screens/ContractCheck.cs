@@ -104,7 +104,8 @@ public static class ContractCheck
         // Constructors are counted as present without any lookup.
         if (member is ".ctor" or ".cctor") return true;
 
-        if (type.GetMethod(member, Anywhere) is not null) return true;
+        // GetMember, not GetMethod: an overloaded name would throw AmbiguousMatchException.
+        if (type.GetMember(member, MemberTypes.Method, Anywhere).Length > 0) return true;
         if (type.GetProperty(member, Anywhere) is not null) return true;
         if (type.GetField(member, Anywhere) is not null) return true;
         if (type.GetEvent(member, Anywhere) is not null) return true;

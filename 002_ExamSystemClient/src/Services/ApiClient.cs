@@ -130,7 +130,7 @@ public class ApiClient
             // With no access token there is no server session to end, so only the local state is
             // cleared.
             if (_accessToken is not null)
-                await SendAsync(HttpMethod.Post, "/api/auth/logout", null, ct);
+                await SendNoContentAsync(HttpMethod.Post, "/api/auth/logout", ct);
         }
         catch
         {
@@ -380,11 +380,11 @@ public class ApiClient
             }
             // Anything else (a timeout, a rate-limit, a server error) leaves the session intact. Report
             // it as what it is, a network problem, rather than as the end of the session.
-            catch (Exception)
+            catch (Exception ex) when (!ct.IsCancellationRequested)
             {
-                // Every other failure becomes an HttpRequestException, and the tokens are left as
-                // they were.
-                throw new HttpRequestException("Could not refresh the session with the server right now. Will retry.");
+                // Every other failure but the caller's own cancel becomes an HttpRequestException
+                // around its cause, and the tokens are left as they were.
+                throw new HttpRequestException("Could not refresh the session with the server right now. Will retry.", ex);
             }
 
             var retryContent = content;

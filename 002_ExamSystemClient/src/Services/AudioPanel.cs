@@ -142,6 +142,8 @@ internal sealed class AudioPanel : UserControl
         {
             // The bytes are fetched only when nothing is cached. This fetch cannot be cancelled.
             _bytes ??= await _load(CancellationToken.None);
+            // Left the tree while the fetch was awaited: Release has run, so build no player for it.
+            if (VisualRoot is null) { _bytes = null; return; }
 
             // Each new player gets its own read-only stream over the shared bytes.
             _stream = new MemoryStream(_bytes, writable: false);
