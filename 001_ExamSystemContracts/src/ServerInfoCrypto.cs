@@ -166,7 +166,8 @@ public static class ServerInfoCrypto
         var plain = new byte[cipher.Length];
         try
         {
-            using var aes = new AesGcm(DeriveKey(passphrase, salt.ToArray()), TagSize);
+            // A file written without a password opens under the built-in key, whatever is passed.
+            using var aes = new AesGcm(DeriveKey(protectedWithPassphrase ? passphrase : null, salt.ToArray()), TagSize);
             // The associated data must be exactly the 8 header bytes that Encrypt authenticated.
             aes.Decrypt(nonce, cipher, tag, plain, associatedData: header);
         }

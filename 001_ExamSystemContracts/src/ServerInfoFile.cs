@@ -66,9 +66,9 @@ public sealed record ServerInfoFile(
 
         var colon = trimmed.LastIndexOf(':');
         // If the text after the last colon parses as an integer, it counts as an explicit port and
-        // the default is not added. Text containing ']' is excluded from this rule.
+        // the default is not added. A colon inside an IPv6 address's brackets is not a port's.
         if (colon > 0 && int.TryParse(trimmed[(colon + 1)..], out _) &&
-            !trimmed.Contains(']'))
+            trimmed.LastIndexOf(']') < colon)
             return $"http://{trimmed}";
 
         return $"http://{trimmed}:{port}";
