@@ -16,7 +16,7 @@ public static class CrashLog
 {
     /// <summary>The log's file name inside LocalStore.AppFolder.</summary>
     public const string FileName = "crash.log";
-    public static string Path_      => System.IO.Path.Combine(LocalStore.AppFolder, FileName);
+    public static string FilePath => System.IO.Path.Combine(LocalStore.AppFolder, FileName);
 
     private static readonly Lock Gate = new();
 
@@ -39,7 +39,7 @@ public static class CrashLog
             using var _ = Gate.EnterScope();
             // The folder may not exist yet on the first write.
             Directory.CreateDirectory(LocalStore.AppFolder);
-            File.AppendAllText(Path_, text.ToString(), Encoding.UTF8);
+            File.AppendAllText(FilePath, text.ToString(), Encoding.UTF8);
         }
         catch { /* the one thing this can never be allowed to throw from */ }
     }

@@ -55,7 +55,7 @@ public sealed class CrashWindow : Window
         // Selectable so the log path can be copied rather than retyped.
         header.Children.Add(new SelectableTextBlock
         {
-            Text = Services.CrashLog.Path_,
+            Text = Services.CrashLog.FilePath,
             FontSize = 12,
             Foreground = new SolidColorBrush(Color.Parse("#1F4E9C")),
             TextWrapping = TextWrapping.Wrap,
