@@ -17,7 +17,7 @@ internal static class MacKiosk
     /// <summary>
     /// Same value as StatusWindowLevel, which places the window above the menu bar.
     /// </summary>
-    internal const long KioskLevel = 25;
+    internal const long KioskLevel = StatusWindowLevel;
     internal const long NormalLevel = 0;
 
     private static ulong? _prevPresentation;

@@ -65,7 +65,7 @@ public static class ConfirmDialog
         {
             return;
         }
-        MacKiosk.SetLevel(window, 0);
+        MacKiosk.SetLevel(window, MacKiosk.NormalLevel);
     }
 
     private static void RaiseToKiosk(Window window)
@@ -74,8 +74,7 @@ public static class ConfirmDialog
         {
             return;
         }
-        // 25 is the kiosk level named on the class.
-        MacKiosk.SetLevel(window, 25);
+        MacKiosk.SetLevel(window, MacKiosk.KioskLevel);
     }
 
     /// Show a window above kiosk chrome. The best-effort TopLevel.Topmost path
