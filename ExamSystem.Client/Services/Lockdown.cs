@@ -92,7 +92,7 @@ public static class Lockdown
                 // The main taskbar and one on each further display.
                 foreach (var name in new[] { "Shell_TrayWnd", "Shell_SecondaryTrayWnd" })
                     for (var bar = FindWindowEx(0, 0, name, null); bar != 0; bar = FindWindowEx(0, bar, name, null))
-                        ShowWindow(bar, show ? ShowNormal : Hide);
+                        ShowWindow(bar, show ? Show : Hide);
             }
             catch (Exception ex)
             {
@@ -147,7 +147,7 @@ public static class Lockdown
             }
         }
 
-        private const int Hide = 0, ShowNormal = 5, Minimize = 6;
+        private const int Hide = 0, Show = 5, Minimize = 6;
 
         private delegate bool EnumWindowsProc(nint handle, nint state);
 
