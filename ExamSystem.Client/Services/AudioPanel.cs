@@ -242,9 +242,9 @@ internal sealed class AudioPanel : UserControl
         {
             // In this order: stop first, then take it off the mixer, then dispose it. A failure
             // here must not escape.
-            try { p.Stop(); } catch (Exception ex) { _ = ex; }
-            try { _device.MasterMixer.RemoveComponent(p); } catch (Exception ex) { _ = ex; }
-            try { p.Dispose(); } catch (Exception ex) { _ = ex; }
+            try { p.Stop(); } catch (Exception) { }
+            try { _device.MasterMixer.RemoveComponent(p); } catch (Exception) { }
+            try { p.Dispose(); } catch (Exception) { }
         }
         _player = null;
         // The provider and the stream are disposed after the player that reads from them.

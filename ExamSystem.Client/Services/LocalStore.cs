@@ -96,7 +96,7 @@ public static class LocalStore
         }
         catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
         {
-            _ = ex; // still locked — the next run gets it
+            // still locked — the next run gets it
         }
         return removed;
     }

@@ -281,7 +281,7 @@ internal static class MacKiosk
     /// calls.
     /// </summary>
     private static IntPtr NsWindow(Avalonia.Controls.Window window) =>
-        ((Avalonia.Controls.TopLevel)window).TryGetPlatformHandle() is Avalonia.Platform.IMacOSTopLevelPlatformHandle handle
+        window.TryGetPlatformHandle() is Avalonia.Platform.IMacOSTopLevelPlatformHandle handle
             ? handle.NSWindow
             : IntPtr.Zero;
 

@@ -663,7 +663,7 @@ public sealed class ScoreBook
         var legacyPath = Path.Combine(
             LegacyBranchFor(entry.ExamCode, entry.RoomCode),
             !string.Equals(entry.Mode, Panel, StringComparison.OrdinalIgnoreCase)
-                ? Path.Combine(IndividualFolder)
+                ? IndividualFolder
                 : Path.Combine(GroupFolder, Safe(entry.Group)),
             Safe(entry.Account) + ".json");
 

@@ -91,9 +91,9 @@ internal static class StartupGuard
         try
         {
             var text =
-                "The exam app could not start on this computer." + "\n" + "\n" +
-                exception.GetType().Name + ": " + exception.Message + "\n" + "\n" +
-                "A report was saved to:" + "\n" + CrashLog.FilePath + "\n" + "\n" +
+                "The exam app could not start on this computer.\n\n" +
+                exception.GetType().Name + ": " + exception.Message + "\n\n" +
+                "A report was saved to:\n" + CrashLog.FilePath + "\n\n" +
                 "Open the app again — it will start in safe graphics mode. " +
                 "If it still does not open, show this message to your invigilator.";
 
