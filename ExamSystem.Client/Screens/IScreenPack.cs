@@ -106,7 +106,7 @@ public static class ScreenPackLoader
     {
         // The local copy has a fixed name and place. Unlike the server copy, it gets no signature,
         // pin or contract check.
-        var path = System.IO.Path.Combine(AppContext.BaseDirectory, "ExamClient.dll");
+        var path = System.IO.Path.Combine(AppContext.BaseDirectory, ScreenPackManifest.DefaultFileName);
         if (!System.IO.File.Exists(path))
             return new Result(null, "local",
                 $"The exam screen is missing: {why}, and there is no ExamClient.dll next to the app. Tell your invigilator.");
@@ -126,7 +126,7 @@ public static class ScreenPackLoader
     {
         // A pack must define exactly this full type name. Any other name throws a
         // TypeLoadException.
-        var type = assembly.GetType("ExamSystem.Client.Screens.ScreenPack")
+        var type = assembly.GetType(ScreenPackManifest.EntryPointTypeName)
                    ?? throw new TypeLoadException("The pack has no type “ExamSystem.Client.Screens.ScreenPack”.");
         // A type that does not implement this app's IScreenPack throws InvalidCastException. A
         // missing public parameterless constructor throws MissingMethodException, and a

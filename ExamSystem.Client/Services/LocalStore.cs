@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using ExamSystem.Contracts;
 
 namespace ExamSystem.Client.Services;
 
@@ -104,5 +105,5 @@ public static class LocalStore
     /// <summary>
     /// Files with this name survive Migrate.
     /// </summary>
-    private static readonly string[] StillInUse = ["TELNOTO_Server_Info.dat", "screens-key.json"];
+    private static readonly string[] StillInUse = [ServerInfoFile.DefaultFileName, "screens-key.json"];
 }

@@ -16,7 +16,7 @@ public sealed class ScoreBook
     private const string IndividualFolder = "INDIVIDUAL";
     private const string MarksFolder = "marks";
     private const string PendingSuffix = ".pending";
-    private const string SealExtension = ".spkmark";
+    private const string SealExtension = ScoreSeal.FileExtension;
     private const int SealSize = 32;
     private const int IndividualCode = 0;
     private const int PanelCode = 1;
@@ -264,7 +264,7 @@ public sealed class ScoreBook
 
     /// <summary>report-context.json, beside this exam's mark folders.</summary>
     public string ReportContextPathFor(string examCode)
-        => Path.Combine(_root, Safe(examCode), "report-context.json");
+        => Path.Combine(_root, Safe(examCode), ReportContextDto.FileName);
 
     /// <summary>
     /// Records the scheme of marks and the weighted total used for one mode of an exam

@@ -33,7 +33,7 @@ public static class ServerInfoSource
 {
     /// <summary>Where an imported copy lives — in the app's own folder under the local application data.</summary>
     public static string ImportedPath => System.IO.Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ExamClient", "TELNOTO_Server_Info.dat");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ExamClient", ServerInfoFile.DefaultFileName);
 
     /// <summary>The locations a shared copy might be found, most-local first.</summary>
     public static System.Collections.Generic.IEnumerable<string> SearchPaths()
@@ -42,11 +42,11 @@ public static class ServerInfoSource
         // copy always wins over one beside the executable, in the bundle folder or in the working
         // folder.
         yield return ImportedPath;
-        yield return System.IO.Path.Combine(AppContext.BaseDirectory, "TELNOTO_Server_Info.dat");
+        yield return System.IO.Path.Combine(AppContext.BaseDirectory, ServerInfoFile.DefaultFileName);
         // BundleFolder can return null, and that location is then left out of the search.
         var folder = LocalStore.BundleFolder(AppContext.BaseDirectory);
-        if (folder is not null) yield return System.IO.Path.Combine(folder, "TELNOTO_Server_Info.dat");
-        yield return System.IO.Path.Combine(Directory.GetCurrentDirectory(), "TELNOTO_Server_Info.dat");
+        if (folder is not null) yield return System.IO.Path.Combine(folder, ServerInfoFile.DefaultFileName);
+        yield return System.IO.Path.Combine(Directory.GetCurrentDirectory(), ServerInfoFile.DefaultFileName);
     }
 
     /// <summary>The first location that holds a file, or null when none does.</summary>
