@@ -30,7 +30,8 @@ public class ScreenPackLoaderTests
     public async Task A_pack_signed_with_another_key_is_refused_and_not_pinned()
     {
         await using var server = await StandIn.StartAsync("--ScreenPack", StandIn.PackPath);
-        var info = server.Info with { ScreensPublicKey = OtherKey() };
+        // A name of its own: the OS may hand this server a port an earlier test's server pinned.
+        var info = server.Info with { Servers = [server.Info.Primary with { PublicAddress = "other-key.test" }], ScreensPublicKey = OtherKey() };
 
         var loaded = await ScreenPackLoader.LoadAsync(await server.SignInAsync(), info);
 
